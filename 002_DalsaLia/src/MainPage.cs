@@ -56,8 +56,8 @@ namespace DalsaLia
             _logger = new ConsoleLogger();
             _smsListener = new SmsListener();
             _webViewManager.InitWebView();
-            EventManager.Subscribe<string>(this, Events.OnSmsCodeReceived, OnSmsCodeReceived);
-            EventManager.Subscribe<Uri>(this, Events.OnAppLinkRequestReceived, OnAppLinkRequestReceived);
+            EventManager.Subscribe<string>(this, Events.SmsCodeReceived, OnSmsCodeReceived);
+            EventManager.Subscribe<Uri>(this, Events.AppLinkRequestReceived, OnAppLinkRequestReceived);
         }
 
         public void ShowOnboarding(string args = null)
@@ -191,7 +191,7 @@ namespace DalsaLia
 
         public async void OnNavigationError(object sender, int code)
         {
-            _logger.Error(LogClassEnum.MainPage, LogFunctionEnum.NavigationCompleted, $"Code : {code}");
+            _logger.Error(LogClassEnum.MainPage, LogFunctionEnum.OnNavigationError, $"Code : {code}");
             Spinner.IsVisible = false;
         }
 

@@ -19,7 +19,7 @@ namespace Plugin.HybridWebView.Droid
             _reference = new WeakReference<HybridWebViewRenderer>(renderer);
             _context = new WeakReference<Context>(context);
             // Events manager
-            EventManager.Subscribe<Uri[]>(this, Events.UploadFile, onFileToUploadChoosed);
+            EventManager.Subscribe<Uri[]>(this, Events.AndroidFileToUploadChoosed, onFileToUploadChoosed);
         }
 
         public override bool OnShowFileChooser(Android.Webkit.WebView webView, IValueCallback filePathCallback, FileChooserParams fileChooserParams)

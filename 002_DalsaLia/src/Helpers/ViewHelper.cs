@@ -13,8 +13,8 @@ namespace DalsaLia.Helpers
         {
             XF.Element looper = element;
 
-            double absoluteX = element.X + element.Margin.Top;
-            double absoluteY = element.Y + element.Margin.Left;
+            double absoluteX = element.X + element.Margin.Left;
+            double absoluteY = element.Y + element.Margin.Top;
 
             while (looper.Parent != null)
             {
@@ -22,8 +22,8 @@ namespace DalsaLia.Helpers
 
                 if (looper is XF.View view)
                 {
-                    absoluteX += view.X + view.Margin.Top;
-                    absoluteY += view.Y + view.Margin.Left;
+                    absoluteX += view.X + view.Margin.Left;
+                    absoluteY += view.Y + view.Margin.Top;
                 }
             }
 

@@ -41,7 +41,7 @@ namespace DalsaLia.Droid.SmsCode
                         ((MainActivity)context).StartActivityForResult(consentIntent, 200);
                         break;
                     case CommonStatusCodes.Timeout:
-                        _logger.Info(LogClassEnum.SmsBroadcastReceiver, LogFunctionEnum.Unknown, "SmsRetrievedAction has timed out after 5 minutes.");
+                        _logger.Info(LogClassEnum.SmsBroadcastReceiver, LogFunctionEnum.OnReceive, "SmsRetrievedAction has timed out after 5 minutes.");
                         break;
                 }
             }
@@ -49,7 +49,7 @@ namespace DalsaLia.Droid.SmsCode
             {
                 // Errors, including a context that is not MainActivity, are logged rather than
                 // rethrown so the broadcast never crashes the app.
-                _logger.Error(LogClassEnum.SmsBroadcastReceiver, LogFunctionEnum.Unknown, ex);
+                _logger.Error(LogClassEnum.SmsBroadcastReceiver, LogFunctionEnum.OnReceive, ex);
             }
         }
     }

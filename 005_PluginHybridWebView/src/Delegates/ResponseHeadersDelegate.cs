@@ -1,0 +1,9 @@
+namespace Plugin.HybridWebView.Shared.Delegates
+{
+    public class ResponseHeadersDelegate
+    {
+        public string Url { get; set; }
+
+        public string MimeType { get; set; }
+    }
+}
