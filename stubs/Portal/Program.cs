@@ -142,6 +142,7 @@ app.MapGet("/upload", (HttpContext context) => Page(context, "Envoyer un documen
 app.MapPost("/upload", (HttpContext context) =>
 {
     IFormFile file = context.Request.Form.Files.FirstOrDefault();
+    Console.WriteLine(file == null ? "Aucun fichier reçu" : $"Fichier reçu : {file.FileName} ({file.Length} octets)");
     return Page(context, "Document reçu", file == null
         ? @"<p id=""result"">Aucun fichier reçu.</p>"
         : $@"<p id=""result"">Fichier reçu : {WebUtility.HtmlEncode(file.FileName)} ({file.Length} octets)</p>");
