@@ -438,10 +438,14 @@ namespace Android.Webkit
             {
                 JsonElement history = (await page.Client.SendAsync("Page.getNavigationHistory")).Value;
                 int index = history.GetProperty("currentIndex").GetInt32();
-                int count = history.GetProperty("entries").GetArrayLength();
+                JsonElement entries = history.GetProperty("entries");
+                int count = entries.GetArrayLength();
+
+                // Chromium's first entry is its own blank page; Android's history starts empty.
+                int first = entries[0].GetProperty("url").GetString() == "about:blank" ? 1 : 0;
                 MainLoop.Post(() =>
                 {
-                    _canGoBack = index > 0;
+                    _canGoBack = index > first;
                     _canGoForward = index < count - 1;
                     Url = ToAndroid(url);
                     _client?.OnPageFinished(this, Url);
