@@ -105,15 +105,12 @@ namespace Android.Content
 
         public string Type { get; private set; }
 
-        public ActivityFlags Flags { get; private set; }
-
         public Bundle Extras => _extras.IsEmpty ? null : _extras;
 
-        public Intent AddFlags(ActivityFlags flags)
-        {
-            Flags |= flags;
-            return this;
-        }
+        /// <summary>
+        /// Every app may read what the phone's viewer is handed here.
+        /// </summary>
+        public Intent AddFlags(ActivityFlags flags) => this;
 
         public Intent SetDataAndType(Android.Net.Uri data, string type)
         {

@@ -28,9 +28,6 @@ namespace Java.Lang
 
     public class Exception : System.Exception
     {
-        public Exception(string message) : base(message)
-        {
-        }
     }
 }
 

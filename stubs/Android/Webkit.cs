@@ -120,15 +120,9 @@ namespace Android.Webkit
 
     public class WebResourceError : Java.Lang.Object
     {
-        internal WebResourceError(ClientError errorCode, string description)
-        {
-            ErrorCode = errorCode;
-            Description = description;
-        }
+        internal WebResourceError(ClientError errorCode) => ErrorCode = errorCode;
 
         public ClientError ErrorCode { get; }
-
-        public string Description { get; }
     }
 
     public class WebViewClient : Java.Lang.Object
@@ -423,7 +417,7 @@ namespace Android.Webkit
                 "net::ERR_TIMED_OUT" => ClientError.Timeout,
                 _ => ClientError.Unknown
             };
-            var error = new WebResourceError(code, request.FailureText);
+            var error = new WebResourceError(code);
             MainLoop.Post(() => _client?.OnReceivedError(this, new WebResourceRequest(ToAndroid(request.Url)), error));
         }
 

@@ -50,7 +50,8 @@ namespace DalsaLia.Tests
         [Fact]
         public void Job01_StartShowsHomeWithMobileClassAndOnboardingOnFirstLaunch()
         {
-            using var phone = Started(new Phone());
+            using var phone = new Phone();
+            Ready(phone, Home);
             phone.Do("tap body.app_mobile");
             phone.Do("tap meta[content*='user-scalable=no']");
             phone.Settle();
