@@ -25,7 +25,8 @@ namespace DalsaLia.Tests
 
         private static Phone OnHome(Phone phone)
         {
-            Started(phone).Do("press Passer");
+            Ready(phone, Home);
+            phone.Do("press Passer");
             return phone;
         }
 
@@ -69,7 +70,7 @@ namespace DalsaLia.Tests
             phone.Do("press Ok");
             Assert.Contains("MainPage", phone.Screen());
             phone.Do("link https://www.portal.example/changePW");
-            phone.Loaded("https://www.portal.example/changePW");
+            Ready(phone, "https://www.portal.example/changePW");
             phone.Do("tap button[onclick*=showOnboarding]");
             Assert.Contains("OnboardingPage", phone.Screen("OnboardingPage"));
             phone.Do("press Passer");
@@ -160,7 +161,7 @@ namespace DalsaLia.Tests
         {
             using var phone = OnHome(Phone.WithStored(Stored));
             phone.Do("link https://www.portal.example/changePW");
-            phone.Loaded("https://www.portal.example/changePW");
+            Ready(phone, "https://www.portal.example/changePW");
             phone.Do("tap button[onclick*=deleteCredentialsStored]");
             phone.WaitFor("[alert] Identifiants supprimés");
             Assert.Equal("{\"UserIdKeyTest\":\"bob\",\"PasswordKeyTest\":\"pw\"}", phone.Stored);
