@@ -151,9 +151,12 @@ namespace Android.Content
 
     public class DialogClickEventArgs : EventArgs
     {
-        public DialogClickEventArgs(int which) => Which = which;
-
-        public int Which { get; }
+        /// <summary>
+        /// Which button was clicked; no handler here reads it.
+        /// </summary>
+        public DialogClickEventArgs(int which)
+        {
+        }
     }
 }
 
