@@ -37,9 +37,9 @@ namespace Plugin.HybridWebView.Droid
             // -1 is the fallback when the intent carries no download id.
             long downloadId = intent.GetLongExtra(DownloadManager.ExtraDownloadId, -1);
 
-            // Once the renderer has been collected there is nothing to open the file from, so the
-            // broadcast is ignored.
-            if (!_reference.TryGetTarget(out HybridWebViewRenderer currentRenderer))
+            // A receiver that the system created has no renderer, and once the renderer has been
+            // collected there is nothing to open the file from, so the broadcast is ignored.
+            if (_reference?.TryGetTarget(out HybridWebViewRenderer currentRenderer) != true)
             {
                 return;
             }
@@ -60,7 +60,7 @@ namespace Plugin.HybridWebView.Droid
                     intentFile.SetDataAndType(uri, mimeType);
                     currentRenderer.Context.StartActivity(intentFile);
                 }
-                catch (ActivityNotFoundException ex)
+                catch (ActivityNotFoundException ex) when (uri != null)
                 {
                     // No installed app handles this MIME type, so the user is asked to install
                     // one.

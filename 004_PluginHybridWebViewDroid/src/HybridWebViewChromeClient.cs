@@ -35,10 +35,11 @@ namespace Plugin.HybridWebView.Droid
             _uploadMessage = filePathCallback;
             Intent fileIntent = fileChooserParams.CreateIntent();
 
-            // Returning false when the context is gone leaves the callback stored but never
-            // started.
+            // Returning false when the context is gone hands the request back to the web view, so
+            // the callback is not kept.
             if (!_context.TryGetTarget(out Context currentContext))
             {
+                _uploadMessage = null;
                 return false;
             }
 
@@ -62,8 +63,9 @@ namespace Plugin.HybridWebView.Droid
 
         private void onFileToUploadChoosed(Uri[] uris)
         {
-            // A null result leaves the callback pending until the next chooser replaces it.
-            if (_uploadMessage == null || uris == null) return;
+            // A null result (the pick was cancelled) is handed on too, so the page can open the
+            // chooser again.
+            if (_uploadMessage == null) return;
 
             _uploadMessage.OnReceiveValue(uris);
             _uploadMessage = null;

@@ -7,7 +7,7 @@ namespace Java.Lang
         /// <summary>
         /// Lets a Java array, such as the picked files' Uri[], be handed where an object goes.
         /// </summary>
-        public static implicit operator Object(Object[] items) => new ObjectArray(items);
+        public static implicit operator Object(Object[] items) => items == null ? null : new ObjectArray(items);
     }
 
     public sealed class ObjectArray : Object

@@ -194,6 +194,7 @@ namespace Android.Webkit
         private Task _queue;
         private WebViewClient _client;
         private WebChromeClient _chromeClient;
+        private FileChooserCallback _chooserCallback;
         private IDownloadListener _downloadListener;
         private volatile bool _appNavigation;
         private bool _canGoBack;
@@ -453,7 +454,8 @@ namespace Android.Webkit
 
         /// <summary>
         /// A file input opened by the page goes to the chrome client; the files it hands back are
-        /// set on the input, none cancels it.
+        /// set on the input, none cancels it. As on Android, no other chooser opens while the
+        /// client has not answered the last one.
         /// </summary>
         private async void WatchFileChooser(IPage page)
         {
@@ -470,8 +472,15 @@ namespace Android.Webkit
                 }
                 MainLoop.Post(() =>
                 {
-                    if (_chromeClient?.OnShowFileChooser(this, new FileChooserCallback(chooser), new ChooserParams()) != true)
+                    if (_chooserCallback?.Answered == false)
                     {
+                        _ = chooser.CancelAsync();
+                        return;
+                    }
+                    _chooserCallback = new FileChooserCallback(chooser);
+                    if (_chromeClient?.OnShowFileChooser(this, _chooserCallback, new ChooserParams()) != true)
+                    {
+                        _chooserCallback = null;
                         _ = chooser.CancelAsync();
                     }
                 });
@@ -498,8 +507,11 @@ namespace Android.Webkit
 
             public FileChooserCallback(FileChooser chooser) => _chooser = chooser;
 
+            public bool Answered { get; private set; }
+
             public void OnReceiveValue(Java.Lang.Object value)
             {
+                Answered = true;
                 string[] files = (value as Java.Lang.ObjectArray)?.Items.Select(uri => new System.Uri(uri.ToString()).LocalPath).ToArray();
                 _ = files?.Length > 0 ? _chooser.AcceptAsync(files) : _chooser.CancelAsync();
             }

@@ -1,3 +1,6 @@
+using Android.App;
+using Android.Content;
+using Plugin.HybridWebView.Droid;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -230,6 +233,8 @@ namespace DalsaLia.Tests
             phone.WaitFor("[viewer] file://" + phone.Data);
             phone.Do("tap #doc");
             phone.WaitFor("[dialog] Impossible d'ouvrir le document: Veuillez installer une application compatible avec la lecture des fichiers DOC (application/msword).");
+            // A receiver that the system creates itself has no renderer and ignores the broadcast.
+            new HybridWebViewBroadcastReceiver().OnReceive(new Context(), new Intent(DownloadManager.ActionDownloadComplete).PutExtra(DownloadManager.ExtraDownloadId, 1L));
         }
 
         [Fact]
