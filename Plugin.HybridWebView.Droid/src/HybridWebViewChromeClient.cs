@@ -2,6 +2,7 @@ using System;
 using Android.Content;
 using Android.Webkit;
 using Android.Widget;
+using Common.Constants;
 using Common.Events;
 using Bundle = Android.OS.Bundle;
 using Uri = Android.Net.Uri;
@@ -45,7 +46,7 @@ namespace Plugin.HybridWebView.Droid
 
             try
             {
-                ((Android.App.Activity)currentContext).StartActivityForResult(fileIntent, 201);
+                ((Android.App.Activity)currentContext).StartActivityForResult(fileIntent, AndroidConstants.RequestSelectFileCode);
                 return true;
             }
             catch (ActivityNotFoundException)

@@ -1,5 +1,6 @@
 using Android.Content;
 using Android.Gms.Common.Apis;
+using Common.Constants;
 using Common.Log;
 using System;
 
@@ -38,7 +39,7 @@ namespace DalsaLia.Droid.SmsCode
                         // share the message; the result returns to MainActivity with request code
                         // 200.
                         var consentIntent = (Intent)extras.GetParcelable("com.google.android.gms.auth.api.phone.EXTRA_CONSENT_INTENT");
-                        ((MainActivity)context).StartActivityForResult(consentIntent, 200);
+                        ((MainActivity)context).StartActivityForResult(consentIntent, AndroidConstants.RequestSmsConsentCode);
                         break;
                     case CommonStatusCodes.Timeout:
                         _logger.Info(LogClassEnum.SmsBroadcastReceiver, LogFunctionEnum.OnReceive, "SmsRetrievedAction has timed out after 5 minutes.");
