@@ -64,21 +64,21 @@ namespace Plugin.HybridWebView.Droid
                 {
                     // No installed app handles this MIME type, so the user is asked to install
                     // one.
-                    ShowPdfReaderAlert(context, mimeType);
+                    ShowViewerMissingAlert(context, mimeType);
                     System.Console.WriteLine(ex.ToString());
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     new Handler(Looper.MainLooper).Post(() =>
                     {
                         Toast.MakeText(context, "Impossible de visualiser le document téléchargé", ToastLength.Long).Show();
                     });
-                    System.Console.WriteLine(ex2.ToString());
+                    System.Console.WriteLine(ex.ToString());
                 }
             }
         }
 
-        private void ShowPdfReaderAlert(Context context, string mimeType)
+        private void ShowViewerMissingAlert(Context context, string mimeType)
         {
             // The dialog is built on the main looper because the UI can only be touched from that
             // thread.

@@ -20,7 +20,7 @@ namespace Plugin.HybridWebView.Droid
             _reference = new WeakReference<HybridWebViewRenderer>(renderer);
             _context = new WeakReference<Context>(context);
             // Events manager
-            EventManager.Subscribe<Uri[]>(this, Events.AndroidFileToUploadChoosed, onFileToUploadChoosed);
+            EventManager.Subscribe<Uri[]>(this, Events.AndroidFileToUploadChoosed, OnFileToUploadChoosed);
         }
 
         public override bool OnShowFileChooser(Android.Webkit.WebView webView, IValueCallback filePathCallback, FileChooserParams fileChooserParams)
@@ -62,7 +62,7 @@ namespace Plugin.HybridWebView.Droid
             }
         }
 
-        private void onFileToUploadChoosed(Uri[] uris)
+        private void OnFileToUploadChoosed(Uri[] uris)
         {
             // A null result (the pick was cancelled) is handed on too, so the page can open the
             // chooser again.
