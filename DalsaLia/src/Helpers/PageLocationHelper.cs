@@ -78,9 +78,9 @@ namespace DalsaLia.Helpers
             }
 
             // Same checks as the login page, but this page is recognised by the SMS code field.
-            string loginFormFound = await webView.InjectJavascriptAsync("$('#LoginForm').length && $('#mtanresponse').length;");
+            string smsFormFound = await webView.InjectJavascriptAsync("$('#LoginForm').length && $('#mtanresponse').length;");
 
-            return loginFormFound == "1";
+            return smsFormFound == "1";
         }
 
         internal bool IsOnChangePasswordPage(string url)

@@ -118,7 +118,7 @@ namespace DalsaLia.Onboarding
         {
             // Goes through the Position setter, which raises change notification and refreshes the
             // button label.
-            Position = ++Position;
+            Position++;
         }
 
         private bool LastPositionReached()
