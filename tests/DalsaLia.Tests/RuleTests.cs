@@ -16,7 +16,7 @@ using Xunit;
 namespace DalsaLia.Tests
 {
     /// <summary>
-    /// The rules and branches that the jobs rest on, each with a fresh phone storage.
+    /// The rules and branches that the app rests on, each with a fresh phone storage.
     /// </summary>
     public class RuleTests
     {

@@ -8,9 +8,9 @@ using Xunit;
 namespace DalsaLia.Tests
 {
     /// <summary>
-    /// Each job as its user runs it: the phone's typed actions, against the portal stand-in.
+    /// The app as its user runs it: the phone's typed actions, against the portal stand-in.
     /// </summary>
-    public class JobTests : IClassFixture<Portal>
+    public class PhoneTests : IClassFixture<Portal>
     {
         private const string Home = "https://www.portal.example/public/";
         private const string Login = "https://www.portal.example/?login";
@@ -18,7 +18,7 @@ namespace DalsaLia.Tests
 
         private readonly Portal _portal;
 
-        public JobTests(Portal portal) => _portal = portal;
+        public PhoneTests(Portal portal) => _portal = portal;
 
         private static Phone Started(Phone phone, string home = Home)
         {
@@ -52,7 +52,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job01_StartShowsHomeWithMobileClassAndOnboardingOnFirstLaunch()
+        public void StartShowsHomeWithMobileClassAndOnboardingOnFirstLaunch()
         {
             using var phone = new Phone();
             Ready(phone, Home);
@@ -64,7 +64,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job02_OnboardingGoesToOkThenClosesAndReopensFromChangePassword()
+        public void OnboardingGoesToOkThenClosesAndReopensFromChangePassword()
         {
             using var phone = Started(new Phone());
             phone.Do("press Suivant");
@@ -81,7 +81,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job03_LinkFilterOpensOthersInBrowserAndLoadsWhitelisted()
+        public void LinkFilterOpensOthersInBrowserAndLoadsWhitelisted()
         {
             using var phone = OnHome(new Phone());
             phone.Do("tap #outside");
@@ -93,7 +93,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job04_NavigationErrorLogsCodeAndShowsLocalErrorPage()
+        public void NavigationErrorLogsCodeAndShowsLocalErrorPage()
         {
             using var phone = OnHome(new Phone());
             phone.Do("tap #payment");
@@ -103,7 +103,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job05_LoginSubmitHandsCredentialsOverAndNonStoresNothing()
+        public void LoginSubmitHandsCredentialsOverAndNonStoresNothing()
         {
             using var phone = OnHome(new Phone());
             SubmitLogin(phone);
@@ -114,7 +114,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job06_SmsPageOffersToStoreCredentialsUnderTheEnvironmentKeys()
+        public void SmsPageOffersToStoreCredentialsUnderTheEnvironmentKeys()
         {
             using var phone = OnHome(new Phone());
             SubmitLogin(phone);
@@ -125,7 +125,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job07_SmsCodeIsFilledAndSubmittedButAMessageWithoutCodeChangesNothing()
+        public void SmsCodeIsFilledAndSubmittedButAMessageWithoutCodeChangesNothing()
         {
             using var phone = OnHome(new Phone(fingerprint: "none"));
             SubmitLogin(phone);
@@ -146,7 +146,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job08_BiometricLoginFillsAndSubmitsAndCancelLeavesTheForm()
+        public void BiometricLoginFillsAndSubmitsAndCancelLeavesTheForm()
         {
             using var phone = OnHome(Phone.WithStored(Stored));
             phone.Do("tap #login");
@@ -160,7 +160,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job09_ChangePasswordCardsDeleteThisEnvironmentsCredentials()
+        public void ChangePasswordCardsDeleteThisEnvironmentsCredentials()
         {
             using var phone = OnHome(Phone.WithStored(Stored));
             phone.Do("link https://www.portal.example/changePW");
@@ -171,7 +171,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job10_EnvironmentSwitchLoadsChosenHomeAndErrorPageAndIsKept()
+        public void EnvironmentSwitchLoadsChosenHomeAndErrorPageAndIsKept()
         {
             string data;
             using (var phone = OnHome(new Phone()))
@@ -196,7 +196,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job11_AppLinkOfSameHostOpensOverHttpsAndOtherHostAlerts()
+        public void AppLinkOfSameHostOpensOverHttpsAndOtherHostAlerts()
         {
             using var phone = OnHome(new Phone());
             phone.Do("link http://www.portal.example/upload");
@@ -206,7 +206,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job12_FileUploadSendsThePickedFileAndCancelSendsNone()
+        public void FileUploadSendsThePickedFileAndCancelSendsNone()
         {
             string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "piece.txt");
             File.WriteAllText(file, "Bonjour");
@@ -226,7 +226,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job13_DownloadOpensPdfInViewerAndAlertsForATypeWithoutViewer()
+        public void DownloadOpensPdfInViewerAndAlertsForATypeWithoutViewer()
         {
             using var phone = OnHome(new Phone());
             phone.Do("tap #pdf");
@@ -238,7 +238,7 @@ namespace DalsaLia.Tests
         }
 
         [Fact]
-        public void Job14_BackGoesBackInHistoryThenClosesTheApp()
+        public void BackGoesBackInHistoryThenClosesTheApp()
         {
             using var phone = OnHome(new Phone());
             phone.Do("tap #login");
